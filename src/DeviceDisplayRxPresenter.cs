@@ -91,7 +91,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 // Both out flags are set here and feed the validity decision and the choice of
                 // error message below.
                 PrescriptionsFacade.CheckPrescriptionValidity(prescriptionDAL, out hasValues, out hasNoBlankValues);
-                var validPrescription = hasValues && !hasNoBlankValues;
+                var validPrescription = hasValues && hasNoBlankValues;
 
                 // check valid transport medium
                 if (validPrescription)
@@ -106,8 +106,6 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 if (!validPrescription && !string.IsNullOrEmpty(prescriptionDAL.Device))
                 {
                     var infoMessage = new InfoMessageData();
-                    // If neither condition holds, the empty InfoMessageData created above is still
-                    // raised.
                     if (!hasValues)
                     {
                         infoMessage = PresenterUtilities.CreateErrorMessage(PrescriptionProperties.Resources.StoredPrescriptionInvalid);

@@ -890,11 +890,11 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     isPrimary = false;
                 }
 
-                // The model number is applied after the loop. At that point isPrimary is already
-                // false, so it is written to the secondary side.
+                // The model number is stored on the prescription itself and is read from the
+                // primary side when saving, so it is restored to the primary side after the loop.
                 if (!String.IsNullOrEmpty(currentRx.ModelNumber))
                 {
-                    SetValue<String>("ModelNumber.CurrentValue", currentRx.ModelNumber, isPrimary);
+                    SetValue<String>("ModelNumber.CurrentValue", currentRx.ModelNumber, true);
                 }
 
                 _view.HandleSettingChanges(true);
@@ -1808,7 +1808,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                         break;
 
                     case "System.Decimal":
-                        value = Single.Parse(keyValuePair[1]);
+                        value = Decimal.Parse(keyValuePair[1]);
                         break;
                 }
 

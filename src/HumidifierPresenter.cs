@@ -205,7 +205,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     Log.LogDebug(sb.ToString(), MethodBase.GetCurrentMethod().DeclaringType);
                     // The user sees a general validation message, and the individual errors go
                     // only to the debug log.
-                    infoMessageData.InfoText = Properties.Resources.SaveErrorMask_Validation;
+                    infoMessageData.InfoText = Properties.Resources.SaveErrorHumidifier_Validation;
                     infoMessageData.InfoForeColor = EncoreBasicColor.ErrorForeColor;
                     infoMessageData.InfoBackColor = EncoreBasicColor.ErrorBackColor;
                     saveSuccess = false;
