@@ -166,7 +166,7 @@ namespace PrescriptionPresenter.Tests
             DeviceType = deviceType;
             SerialNumber = string.Empty;
             PrimarySettingChagned = true;
-            IssuedOnDate = DateTime.Now.AddHours(-1);
+            IssuedOnDate = DateTime.Now.AddDays(-1);
         }
 
         public string DeviceType { get; set; }
