@@ -195,6 +195,15 @@ namespace PrescriptionPresenter.Tests
             view.Presenter.ProcessSerialNumberEntered(false);
             Assert.Equal(5, view.Value("AutoIQTrialDays"));
             Assert.True(view.SaveAllowed);
+
+            view.Change("MaxPressure", 15m);
+            Assert.True(view.Presenter.Save());
+            TestDeviceRxView loaded = Open();
+            loaded.Presenter.GetCurrentRx();
+            Assert.Null(loaded.Primary);
+            loaded.Presenter.ProcessSerialNumberEntered(false);
+            Assert.Equal(15m, loaded.Value("MaxPressure"));
+            Assert.Equal(5, loaded.Value("AutoIQTrialDays"));
         }
 
         [Fact]
