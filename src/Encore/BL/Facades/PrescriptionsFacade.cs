@@ -396,11 +396,13 @@ namespace Encore.BL.Facades
         /// <summary>
         /// Fills in each prescription's equipment description from its list; blank where the item is not listed.
         /// </summary>
-        private static IList<T> WithDescriptions<T>(IList<T> prescriptions) where T : PrescriptionData
+        private static IList<T> WithDescriptions<T>(IList<T> prescriptions) where T : PrescriptionData, new()
         {
+            List<EquipmentItemData> items = EquipmentList(new T().PrescriptionType).ToList();
+
             foreach (T prescription in prescriptions)
             {
-                EquipmentItemData item = EquipmentList(prescription.PrescriptionType).FirstOrDefault(e => e.EquipmentGuid == prescription.Equipment.EquipmentGuid);
+                EquipmentItemData item = items.FirstOrDefault(e => e.EquipmentGuid == prescription.Equipment.EquipmentGuid);
                 prescription.Equipment.Description = item == null ? null : item.Description;
             }
 
