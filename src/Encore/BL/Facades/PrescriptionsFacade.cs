@@ -330,7 +330,7 @@ namespace Encore.BL.Facades
         /// </summary>
         public static decimal GetFirmwareFromSerialNumber(string serialNumber)
         {
-            DeviceDownloadData download = DeviceDownloadList.Factory().LastOrDefault(d => d.SerialNumber == serialNumber);
+            DeviceDownloadData download = DownloadOf(serialNumber);
             return download == null ? 0 : download.Firmware;
         }
 
@@ -357,7 +357,7 @@ namespace Encore.BL.Facades
         /// </summary>
         public static DeviceStatusDataContainer GetAutoTrialStatus(string serialNumber)
         {
-            DeviceDownloadData download = DeviceDownloadList.Factory().LastOrDefault(d => d.SerialNumber == serialNumber);
+            DeviceDownloadData download = DownloadOf(serialNumber);
             return download == null ? null : new DeviceStatusDataContainer { TotalAutoIQTrialDays = download.AutoIQTrialDays };
         }
 
@@ -372,6 +372,11 @@ namespace Encore.BL.Facades
         }
 
         #region Private methods
+
+        private static DeviceDownloadData DownloadOf(string serialNumber)
+        {
+            return DeviceDownloadList.Factory().LastOrDefault(d => d.SerialNumber == serialNumber);
+        }
 
         private static DeviceDownloadData LastDownload(string deviceCode)
         {
