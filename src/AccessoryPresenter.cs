@@ -192,10 +192,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             {
                 accessoryPrescription.Equipment.ID = 1;
                 ValidationResults results;
-                // The flag returned here is overwritten below by the validation outcome, so the
-                // returned value follows results.IsValid.
+                // Success needs both the flag returned here and valid results.
                 saved = PrescriptionsFacade.SavePrescription(accessoryPrescription, out results);
-                if (results.IsValid)
+                if (saved && results.IsValid)
                 {
                     Log.LogDebug(PrescriptionProperties.Resources.AccessorySaveSuccess, MethodBase.GetCurrentMethod().DeclaringType);
                     infoData.InfoText = PrescriptionProperties.Resources.AccessorySaveSuccess;

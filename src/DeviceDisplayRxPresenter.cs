@@ -131,7 +131,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             try
             {
                 IDictionary<string, string> translation = PrescriptionsFacade.GetTranslations();
-                DeviceRxData prescriptionDAL = PrescriptionsFacade.GetCurrentDevicePrescription(0);
+                DeviceRxData prescriptionDAL = PrescriptionsFacade.GetCurrentDevicePrescription(0) ?? new DeviceRxData();
                 prescriptionDAL.InteractionTime = PrescriptionsFacade.ConvertToLocalTime(prescriptionDAL.InteractionTime, Utilities.TimeZoneOffset);
                 IList<DeviceUIPrescriptionDefinition> list = new List<DeviceUIPrescriptionDefinition>();
 

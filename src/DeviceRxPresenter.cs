@@ -1799,8 +1799,8 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                 object value = null;
 
-                // The value is parsed according to the setting's ValueType. Any type other than
-                // Int32 or Decimal leaves the value null.
+                // The value is parsed according to the setting's ValueType, decimals as invariant
+                // text. Any type other than Int32 or Decimal leaves the value null.
                 switch (setting.ValueType.ToString())
                 {
                     case "System.Int32":
@@ -1808,7 +1808,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                         break;
 
                     case "System.Decimal":
-                        value = Decimal.Parse(keyValuePair[1]);
+                        value = Decimal.Parse(keyValuePair[1], CultureInfo.InvariantCulture);
                         break;
                 }
 
@@ -2361,9 +2361,10 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                         }
                         else
                         {
-                            // Other target types use the TypeDescriptor converter. A failed
-                            // conversion is logged and default(T) is returned.
-                            retVal = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertTo(value, typeof(T));
+                            // Other target types use the TypeDescriptor converter, which reads
+                            // text into T. A failed conversion is logged and default(T) is returned.
+                            TypeConverter converter = TypeDescriptor.GetConverter(typeof(T));
+                            retVal = (T)(value is string ? converter.ConvertFromInvariantString((string)value) : converter.ConvertTo(value, typeof(T)));
                         }
                     }
                 }
@@ -2471,7 +2472,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             // new entry has the same value text, so a still-valid choice survives the new list.
             object originalValue = setting.CurrentValue;
             object originalValueRef = setting.CurrentValue;
-            if (originalValue.GetType() == typeof(KeyValuePair<string, object>))
+            if (originalValue != null && originalValue.GetType() == typeof(KeyValuePair<string, object>))
             {
                 originalValueRef = ((KeyValuePair<string, object>) (originalValue)).Value;
             }
@@ -2486,7 +2487,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                     foreach (KeyValuePair<string, object> kpv in values)
                     {
-                        if( originalValueRef.ToString() == kpv.Value.ToString())
+                        if( originalValueRef != null && originalValueRef.ToString() == kpv.Value.ToString())
                         {
                             setting.CurrentValue =  originalValue;
                         }

@@ -123,9 +123,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             try
             {
                 //Get the Humidifier Prescription
-                humidifierPrescriptionData = PrescriptionsFacade.GetCurrentHumidifierPrescription(0);
-                // This dereferences the result before the null check below, so a null result ends
-                // in the catch block, not in that check.
+                humidifierPrescriptionData = PrescriptionsFacade.GetCurrentHumidifierPrescription(0) ?? new HumidifierPrescriptionData();
                 if (string.IsNullOrEmpty(humidifierPrescriptionData.Equipment.Description))
                 {
                     humidifierPrescriptionData.Equipment.Description = Properties.Resources.UnknownHumidifier;
@@ -178,9 +176,8 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 humidifierPrescription.Equipment.ID = 1;
 
                 saveSuccess = PrescriptionsFacade.SavePrescription(humidifierPrescription, out validationResults, update);
-                // The returned value depends only on validationResults; the facade's own result is
-                // overwritten in both branches.
-                if (validationResults.IsValid)
+                // Success needs both the facade's result and valid validationResults.
+                if (saveSuccess && validationResults.IsValid)
                 {
                     Log.LogDebug("Humidifier Saved", MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -119,9 +119,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             try
             {
                  //Get the Mask Prescription
-                maskPrescriptionData = PrescriptionsFacade.GetCurrentMaskPrescription(0);
-                // This dereferences the result before the null check below, so a null result ends
-                // in the catch block.
+                maskPrescriptionData = PrescriptionsFacade.GetCurrentMaskPrescription(0) ?? new MaskPrescriptionData();
                 if(string.IsNullOrEmpty(maskPrescriptionData.Equipment.Description))
                 {
                     maskPrescriptionData.Equipment.Description = Properties.Resources.UnkownMask;
@@ -170,9 +168,8 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 maskPrescription.Equipment.ID = 1;
                 
                 saveSuccess = PrescriptionsFacade.SavePrescription(maskPrescription, out validationResults, update);
-                // Success is decided by validationResults alone; the value returned by the facade
-                // is replaced in both branches.
-                if (validationResults.IsValid)
+                // Success needs both the facade's result and valid validationResults.
+                if (saveSuccess && validationResults.IsValid)
                 {
                     Log.LogDebug(Properties.Resources.MaskSaveSuccess, MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Workflow.Activities.Rules;
 using Encore.BL.Facades;
@@ -333,15 +334,27 @@ namespace PrescriptionPresenter.Tests
         }
 
         [Fact]
-        public void DecimalListValues_GivenAsText_AreReadAsDecimals()
+        public void DecimalListValues_GivenAsText_AreReadAsDecimals_InAnyCulture_WithOrWithoutASelection()
         {
             TestDeviceRxView view = Choose("CPAP", "CPAPBasic", "None");
-
-            view.Presenter.SetStringValues("FlexLevel.Values", "(Low,1.5),(High,2.5)");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                view.Presenter.SetStringValues("FlexLevel.Values", "(Low,1.5),(High,2.5)");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             view.Change("FlexLevel", view.GetDeviceSetting("FlexLevel", true).Values[1]);
 
             Assert.Equal(2, view.Presenter.GetCountOfRxSettingValues("FlexLevel.Values"));
             Assert.Equal(2.5m, view.Presenter.GetDecimalValue("FlexLevel.CurrentValue"));
+
+            view.GetDeviceSetting("FlexLevel", true).CurrentValue = null;
+            view.Presenter.SetStringValues("FlexLevel.Values", "(Low,1),(Mid,2),(High,3)");
+            Assert.Equal(3, view.Presenter.GetCountOfRxSettingValues("FlexLevel.Values"));
         }
 
         [Fact]
