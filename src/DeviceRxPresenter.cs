@@ -835,22 +835,22 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 //if vent, set the circuit type
                 if (String.Compare(_view.DeviceType, VENT, true) == 0)
                 {
-                    _view.SelectedCircuitType = (currentRx.CircuitType);
+                    _view.SelectedCircuitType = currentRx.CircuitType;
                 }
 
-                _view.SelectedPrimaryComfortType = (modeAttribute);
+                _view.SelectedPrimaryComfortType = modeAttribute;
 
                 if (_inDualModeSupport && currentRx.DeviceRxSettings[1].ContainsKey(SETTINGS_ATTRIBUTE_MODE) &&
                     currentRx.DeviceRxSettings[1].ContainsKey(SETTINGS_ATTRIBUTE_MODE_ATTRIBUTE))
                 {
                     var secondaryMode = currentRx.DeviceRxSettings[1][SETTINGS_ATTRIBUTE_MODE].CurrentValue.ToString();
-                    _view.SelectedSecondaryMode = (secondaryMode);
+                    _view.SelectedSecondaryMode = secondaryMode;
 
                     var secondaryModeAttribute = currentRx.DeviceRxSettings[1][SETTINGS_ATTRIBUTE_MODE_ATTRIBUTE].CurrentValue.ToString();
-                    _view.SelectedSecondaryComfortType = (secondaryModeAttribute);
+                    _view.SelectedSecondaryComfortType = secondaryModeAttribute;
                 }
 
-                _view.SerialNumber = (currentRx.Equipment.SerialNumber);
+                _view.SerialNumber = currentRx.Equipment.SerialNumber;
 
                 // Change handling is off while stored values are copied in, so rules do not fire
                 // on partly loaded data. All rules run once afterwards.
@@ -2338,9 +2338,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                                 decimal convertedValue = Convert.ToDecimal(value, enUsCulture.NumberFormat);
 
-                                object tempValue = convertedValue;
-
-                                retVal = (T) tempValue;
+                                retVal = (T)(object)convertedValue;
                             }
                         }
                         else if (typeof(T) == typeof(int))
@@ -2353,9 +2351,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                             {
                                 int convertedValue = Convert.ToInt32(value);
 
-                                object tempValue = convertedValue;
-
-                                retVal = (T) tempValue;
+                                retVal = (T)(object)convertedValue;
                             }
                             
                         }
@@ -2420,9 +2416,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                         // from zero. Example: 4.25 is stored as 4.3, and -4.25 as -4.3.
                         decimal roundedValue = decimal.Round(Convert.ToDecimal(value), 1, MidpointRounding.AwayFromZero);
 
-                        object tempValue = roundedValue;
-
-                        value = (T) tempValue;
+                        value = (T)(object)roundedValue;
                     }
 
                     setting.GetType().GetProperty(propName).SetValue(setting, value,
