@@ -635,7 +635,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 }
             }
 
-            bool flag = false;
+            bool saved = false;
 
             try
             {
@@ -653,7 +653,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     {
                         if (!_view.SaveWithInvalidSerialNumber())
                         {
-                            return flag;
+                            return saved;
                         }
                     }
                     ////if serial number is required but not formatted properly, a device still cannot be processed
@@ -663,7 +663,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                         _view.InfoForeColor = EncoreBasicColor.ErrorForeColor;
                         _view.InfoBackColor = EncoreBasicColor.ErrorBackColor;
-                        return flag;
+                        return saved;
                     }
                 }
 
@@ -672,7 +672,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                 // The facade fills validationResults, and the code expects a non-null result.
                 // Validation errors take priority over a false return value in the messages below.
-                bool retVal = PrescriptionsFacade.SavePrescription(Rx, ref validationResults, _view.InEditMode, ref alreadyProcessed);
+                bool stored = PrescriptionsFacade.SavePrescription(Rx, ref validationResults, _view.InEditMode, ref alreadyProcessed);
 
                 if (!validationResults.IsValid)
                 {
@@ -691,7 +691,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     _view.InfoForeColor = EncoreBasicColor.ErrorForeColor;
                     _view.InfoBackColor = EncoreBasicColor.ErrorBackColor;
                 }
-                else if(!retVal)
+                else if(!stored)
                 {
                     _view.InfoText = Properties.Resources.SaveErrorDevice_Unknown;
 
@@ -702,7 +702,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 {
                     // The method returns true only when validation passed and the facade reported
                     // success. Every other path returns false.
-                    flag = retVal;
+                    saved = stored;
                 }
             }
             catch (Exception exc)
@@ -715,7 +715,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                  _view.InfoBackColor = EncoreBasicColor.ErrorBackColor;
             }
 
-            return flag;
+            return saved;
         }
 
         /// <summary>
@@ -1230,7 +1230,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             DeviceDisplaySetting maxPressure = _view.GetDeviceSetting("MaxPressure", true);                                              
             DeviceDisplaySetting minEpap = _view.GetDeviceSetting("MinEPAP", true);            
             DeviceDisplaySetting maxEpap = _view.GetDeviceSetting("MaxEPAP", true);            
-            DeviceDisplaySetting minPressure = _view.GetDeviceSetting("MinPressureSupport", true);            
+            DeviceDisplaySetting minPressureSupport = _view.GetDeviceSetting("MinPressureSupport", true);            
             DeviceDisplaySetting maxPressureSupport = _view.GetDeviceSetting("MaxPressureSupport", true);
                         
             bool hasRampStartPressure = false;
@@ -1246,25 +1246,25 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
             // All current values are read once, before any change is made. Later branches compare
             // against these snapshots, not against values that SetDecimalValue has just written.
-            decimal pa = Convert.ToDecimal(maxPressure.CurrentValue, enUsCulture.NumberFormat);
+            decimal pHigherCur = Convert.ToDecimal(maxPressure.CurrentValue, enUsCulture.NumberFormat);
             decimal eLowerCur = Convert.ToDecimal(minEpap.CurrentValue, enUsCulture.NumberFormat);
             decimal eHigherCur = Convert.ToDecimal(maxEpap.CurrentValue, enUsCulture.NumberFormat);
-            decimal psLowerCur = Convert.ToDecimal(minPressure.CurrentValue, enUsCulture.NumberFormat);
+            decimal psLowerCur = Convert.ToDecimal(minPressureSupport.CurrentValue, enUsCulture.NumberFormat);
             decimal psHigherCur = Convert.ToDecimal(maxPressureSupport.CurrentValue, enUsCulture.NumberFormat);            
 
-            decimal psMinForRampCompare = 0.0M;
+            decimal rampStartCur = 0.0M;
             if(hasRampStartPressure)
             {
-                psMinForRampCompare = Convert.ToDecimal(rampStartPressure.CurrentValue, enUsCulture.NumberFormat);
+                rampStartCur = Convert.ToDecimal(rampStartPressure.CurrentValue, enUsCulture.NumberFormat);
             }
 
             if (FullSettingPropertyName == maxPressure.Id + ".CurrentValue")
             {
                 // Example: MaxPressure 20, MinEPAP 5, MaxPressureSupport 16. Since 5 + 16 = 21 >
                 // 20, MinEPAP is lowered to 20 - 16 = 4, clamped to MinEPAP's Min and Max.
-                if (pa < eLowerCur + psHigherCur)
+                if (pHigherCur < eLowerCur + psHigherCur)
                 {
-                    decimal eLowerValueToSet = pa - psHigherCur;
+                    decimal eLowerValueToSet = pHigherCur - psHigherCur;
 
                     if (eLowerValueToSet > Convert.ToDecimal(minEpap.Max, enUsCulture.NumberFormat))
                     {
@@ -1278,7 +1278,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     if (eLowerValueToSet < Convert.ToDecimal(minEpap.Min, enUsCulture.NumberFormat))
                     {
                         eLowerValueToSet = Convert.ToDecimal(minEpap.Min, enUsCulture.NumberFormat);
-                        psHigherValueToSet = pa - eLowerValueToSet;
+                        psHigherValueToSet = pHigherCur - eLowerValueToSet;
                     }
 
                     SetDecimalValue(minEpap.Id + ".CurrentValue", eLowerValueToSet);
@@ -1286,9 +1286,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     SetDecimalValue(maxPressureSupport.Id + ".CurrentValue", psHigherValueToSet);
                 }
 
-                if (pa < eHigherCur + psLowerCur)
+                if (pHigherCur < eHigherCur + psLowerCur)
                 {
-                    decimal eHigherValueToSet = pa - psLowerCur;
+                    decimal eHigherValueToSet = pHigherCur - psLowerCur;
 
                     if(eHigherValueToSet > Convert.ToDecimal(maxEpap.Max, enUsCulture.NumberFormat))
                     {
@@ -1299,12 +1299,12 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     if (eHigherValueToSet < Convert.ToDecimal(maxEpap.Min, enUsCulture.NumberFormat))
                     {
                         eHigherValueToSet = Convert.ToDecimal(maxEpap.Min, enUsCulture.NumberFormat);
-                        psLowerValueToSet = pa - eHigherValueToSet;
+                        psLowerValueToSet = pHigherCur - eHigherValueToSet;
                     }
 
                     SetDecimalValue(maxEpap.Id + ".CurrentValue", eHigherValueToSet);
 
-                    SetDecimalValue(minPressure.Id + ".CurrentValue", psLowerValueToSet);
+                    SetDecimalValue(minPressureSupport.Id + ".CurrentValue", psLowerValueToSet);
                 }
             }
 
@@ -1312,7 +1312,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             {
                 // MaxPressureSupport may be at most MaxPressure - MinEPAP, clamped to its own Min
                 // and Max. It is only ever lowered here, never raised.
-                decimal psHigherValueToSet = pa - eLowerCur;
+                decimal psHigherValueToSet = pHigherCur - eLowerCur;
 
                 if (psHigherValueToSet > Convert.ToDecimal(maxPressureSupport.Max, enUsCulture.NumberFormat))
                 {
@@ -1336,7 +1336,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 }
 
                 // The ramp start must not exceed MinEPAP, so it follows MinEPAP down.
-                if (hasRampStartPressure && eLowerCur < psMinForRampCompare)
+                if (hasRampStartPressure && eLowerCur < rampStartCur)
                 {
                     SetDecimalValue(rampStartPressure.Id + ".CurrentValue", eLowerCur);
                 }
@@ -1352,19 +1352,19 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 // The room left for MinPressureSupport is MaxPressure - MaxEPAP. If that is below
                 // the minimum, the minimum is kept and MaxPressure is raised to MaxEPAP + that
                 // minimum.
-                decimal psLowerValueToSet = pa - eHigherCur;
+                decimal psLowerValueToSet = pHigherCur - eHigherCur;
 
-                if (psLowerValueToSet < Convert.ToDecimal(minPressure.Min, enUsCulture.NumberFormat))
+                if (psLowerValueToSet < Convert.ToDecimal(minPressureSupport.Min, enUsCulture.NumberFormat))
                 {
-                    psLowerValueToSet = Convert.ToDecimal(minPressure.Min, enUsCulture.NumberFormat);
+                    psLowerValueToSet = Convert.ToDecimal(minPressureSupport.Min, enUsCulture.NumberFormat);
                     decimal pHigherValueToSet = eHigherCur + psLowerValueToSet;
 
-                    SetDecimalValue(minPressure.Id + ".CurrentValue", psLowerValueToSet);
+                    SetDecimalValue(minPressureSupport.Id + ".CurrentValue", psLowerValueToSet);
                     SetDecimalValue(maxPressure.Id + ".CurrentValue", pHigherValueToSet);
                 }
                 else if (psLowerCur > psLowerValueToSet)
                 {
-                    SetDecimalValue(minPressure.Id + ".CurrentValue", psLowerValueToSet);
+                    SetDecimalValue(minPressureSupport.Id + ".CurrentValue", psLowerValueToSet);
                 }
             }
 
@@ -1373,7 +1373,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 // Raises MaxPressure to MinEPAP + MaxPressureSupport. When that would pass
                 // MaxPressure's Max, MaxPressure is held at Max and MinEPAP is lowered so the sum
                 // still fits. Example: Max 25, MaxPressureSupport 22, giving MinEPAP 3.
-                if (eLowerCur + psHigherCur > pa)
+                if (eLowerCur + psHigherCur > pHigherCur)
                 {
                     decimal pHigherValueToSet = eLowerCur + psHigherCur;
 
@@ -1393,11 +1393,11 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                 if (psHigherCur < psLowerCur)
                 {
-                    SetDecimalValue(minPressure.Id + ".CurrentValue", psHigherCur);
+                    SetDecimalValue(minPressureSupport.Id + ".CurrentValue", psHigherCur);
                 }
             }
 
-            if (FullSettingPropertyName == minPressure.Id + ".CurrentValue")
+            if (FullSettingPropertyName == minPressureSupport.Id + ".CurrentValue")
             {
                 if (psLowerCur > psHigherCur)
                 {
@@ -1406,7 +1406,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
 
                 // This mirrors the MaxPressureSupport case. Here MaxEPAP gives way when
                 // MaxPressure hits its Max.
-                if (eHigherCur + psLowerCur > pa)
+                if (eHigherCur + psLowerCur > pHigherCur)
                 {
                     decimal pHigherValueToSet = eHigherCur + psLowerCur;
 
@@ -1430,21 +1430,21 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 // Treats the ramp start as a floor for MinEPAP. MaxPressure must cover ramp start
                 // + MaxPressureSupport. If MaxPressure is capped, MaxPressureSupport shrinks, but
                 // never below its own Min.
-                if (pa < psMinForRampCompare + psHigherCur)
+                if (pHigherCur < rampStartCur + psHigherCur)
                 {
-                    decimal pHigherValueToSet = psMinForRampCompare + psHigherCur;
+                    decimal pHigherValueToSet = rampStartCur + psHigherCur;
 
                     if (pHigherValueToSet > Convert.ToDecimal(maxPressure.Max, enUsCulture.NumberFormat))
                     {
                         pHigherValueToSet = Convert.ToDecimal(maxPressure.Max, enUsCulture.NumberFormat);
-                        decimal psMinVl = pHigherValueToSet - psMinForRampCompare;
+                        decimal psHigherValueToSet = pHigherValueToSet - rampStartCur;
 
-                        if (psMinVl < Convert.ToDecimal(maxPressureSupport.Min, enUsCulture.NumberFormat))
+                        if (psHigherValueToSet < Convert.ToDecimal(maxPressureSupport.Min, enUsCulture.NumberFormat))
                         {
-                            psMinVl = Convert.ToDecimal(maxPressureSupport.Min, enUsCulture.NumberFormat);
+                            psHigherValueToSet = Convert.ToDecimal(maxPressureSupport.Min, enUsCulture.NumberFormat);
                         }
 
-                        SetDecimalValue(maxPressureSupport.Id + ".CurrentValue", psMinVl);
+                        SetDecimalValue(maxPressureSupport.Id + ".CurrentValue", psHigherValueToSet);
                         SetDecimalValue(maxPressure.Id + ".CurrentValue", pHigherValueToSet);
                     }
                     else
@@ -1454,9 +1454,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 }
 
                 // MinEPAP is raised to the ramp start, so the ramp start is never above MinEPAP.
-                if (psMinForRampCompare > eLowerCur)
+                if (rampStartCur > eLowerCur)
                 {
-                    SetDecimalValue(minEpap.Id + ".CurrentValue", psMinForRampCompare);
+                    SetDecimalValue(minEpap.Id + ".CurrentValue", rampStartCur);
                 }
             }
         }
@@ -1478,12 +1478,12 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             // The name must hold a dot (Setting.Property). Without one, the index below throws
             // before the try block.
             var propIDs = fullSettingPropertyName.Split('.');
-            var settingsGroupName = propIDs[0];
+            var settingId = propIDs[0];
             var propName = propIDs[1];
 
             // Reads from the side the view marks as changed. A setting missing from that side
             // counts as not null.
-            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingsGroupName, _view.PrimarySettingChagned);
+            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingId, _view.PrimarySettingChagned);
 
             if (setting != null)
             {
@@ -2275,10 +2275,10 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             T retVal = default(T);
 
             string[] propIDs = fullSettingPropertyName.Split('.');
-            string settingsGroupName = propIDs[0];
+            string settingId = propIDs[0];
             string propName = propIDs[1];
 
-            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingsGroupName, primarySettings);
+            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingId, primarySettings);
 
             if (setting != null)
             {
@@ -2371,7 +2371,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             }
             else
             {
-                Log.LogDebug("The setting: " + settingsGroupName + " does not exist in the current view.", MethodInfo.GetCurrentMethod().DeclaringType);
+                Log.LogDebug("The setting: " + settingId + " does not exist in the current view.", MethodInfo.GetCurrentMethod().DeclaringType);
             }
 
             // On a missing setting, missing property or failed conversion, the result is
@@ -2388,7 +2388,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         private void SetValue<T>(string FullSettingPropertyName, T value, bool primarySettings)
         {
             string[] propIDs = FullSettingPropertyName.Split('.');
-            string settingsGroupName = propIDs[0];
+            string settingId = propIDs[0];
             string propName = propIDs[1];
 
             var isSettingValueChange = false;
@@ -2404,7 +2404,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 _view.HandleSettingChanges(false);
             }
             
-            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingsGroupName, primarySettings);
+            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingId, primarySettings);
 
             if (setting != null)
             {
@@ -2449,7 +2449,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         private void SetListValues<T>(string FullSettingPropertyName, List<KeyValuePair<string, object>> values, bool primarySettings)
         {
             string[] propIDs = FullSettingPropertyName.Split('.');
-            string settingsGroupName = propIDs[0];
+            string settingId = propIDs[0];
             string propName = propIDs[1];
 
             // Only the "Values" property of a setting can be replaced as a list. Any other
@@ -2457,7 +2457,7 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
             if (propName != "Values")
                 return;
 
-            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingsGroupName, primarySettings);
+            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingId, primarySettings);
 
             if (setting == null)
                 return;
@@ -2500,15 +2500,15 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         {
             int returnValue = 0;
             
-            string[] settingName = fullSettingPropertyName.Split('.');
-            string displaySettingName = settingName[0];
-            string propName = settingName[1];
+            string[] propIDs = fullSettingPropertyName.Split('.');
+            string settingId = propIDs[0];
+            string propName = propIDs[1];
 
             // Only "Values" can be counted. Any other property gives 0.
             if (propName != "Values")
                 return returnValue;
 
-            DeviceDisplaySetting setting = _view.GetDeviceSetting(displaySettingName, _view.PrimarySettingChagned);
+            DeviceDisplaySetting setting = _view.GetDeviceSetting(settingId, _view.PrimarySettingChagned);
 
             if (setting.Values != null)
                 returnValue = setting.Values.Count;
