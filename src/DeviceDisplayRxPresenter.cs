@@ -51,9 +51,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         /// </summary>
         public void DisplayTrialStatuses()
         {
-            var test = PatientFacade.Factory().IsPatientStuckInAutoIQTrial(0);
+            var stuckInAutoIQ = PatientFacade.Factory().IsPatientStuckInAutoIQTrial(0);
 
-            EventManager.RaiseDisplayStuckInAutoIQ(this, test);
+            EventManager.RaiseDisplayStuckInAutoIQ(this, stuckInAutoIQ);
         }
 
 
@@ -215,12 +215,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         {
             // deviceDBID is always returned as 0.
             deviceDBID = 0;
-            transportTypeForDevice = new List<MCTransportTypes>();
 
-            // The empty list assigned above is replaced by the facade result for the device
-            // currently held by the view.
+            // The transport media are those of the device currently held by the view.
             transportTypeForDevice = PrescriptionsFacade.GetValidTransportMedia(this.view.DeviceRx.Device);
-            return;
         }
 
     }
