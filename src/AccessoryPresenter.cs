@@ -117,12 +117,10 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
         /// <param name="patientGuid">The patient unique identifier.</param>
         public void GetAccessoryPrescription(Guid patientGuid)
         {
-            IList<AccessoryPrescriptionData> accessoryPrescriptions = new List<AccessoryPrescriptionData>();
             DataTable dt = new DataTable();
-            DataView dataView = new DataView();
             try
             {
-                accessoryPrescriptions = PrescriptionsFacade.GetCurrentAccessoryPrescriptions(0);
+                IList<AccessoryPrescriptionData> accessoryPrescriptions = PrescriptionsFacade.GetCurrentAccessoryPrescriptions(0);
 
                 foreach (var accessory in accessoryPrescriptions)
                 {
@@ -156,10 +154,9 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                     dt.Rows.Add(dr);
                 }
 
-                dataView = new DataView(dt);
                 // The view only gets a new DataView when the whole table was built. On an
                 // exception the previously shown data stays.
-                _view.AccessoryDataView = dataView;
+                _view.AccessoryDataView = new DataView(dt);
             }
             catch (Exception e)
             {
@@ -206,9 +203,8 @@ namespace Obtedex.EncoreBasic.PrescriptionPresenter
                 {
                     var errors = new StringBuilder("Accessory Prescription Validation Errors: ");
 
-                    // The cast lets each ValidationResult be enumerated. Results with no message
-                    // are skipped.
-                    foreach (ValidationResult item in (IEnumerable<ValidationResult>)results)
+                    // Results with no message are skipped.
+                    foreach (ValidationResult item in results)
                     {
                         if (!string.IsNullOrEmpty(item.Message))
                         {
